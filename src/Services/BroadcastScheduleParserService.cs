@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using SatellaviewPlusX5.DataModel;
+namespace SatellaviewPlusX5.Services
+{
+    public class BroadcastScheduleParserService
+    {
+        private HttpClient? _client;
+
+        /// <summary>
+        /// Fetch and parse failures are logged and give an empty ScheduleData; a failure to fetch
+        /// secrets is passed on to the caller.
+        /// </summary>
+        public async Task<ScheduleData> GetScheduleDataAsync(string url)
+        {
+            // A new client is made on every call and replaces the previous one.
+            _client = new(new HttpClientHandler
+            {
+                AllowAutoRedirect = true,
+                UseDefaultCredentials = true
+            });
+
+            var dopplerSecrets = await FetchDopplerSecretsAsync();
+            // Throws KeyNotFoundException if either secret is absent.
+            string username = dopplerSecrets["SATELLAVIEW_USERNAME"];
+            string password = dopplerSecrets["SATELLAVIEW_PASSWORD"];
+
+            // Basic authentication: ASCII bytes of "username:password", Base64 encoded.
+            string basicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{username}:{password}"));
+
+            
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", basicAuth);
+
+            string xmlContent;
+            try
+            {
+                xmlContent = await _client.GetStringAsync(url);
+            }
+            catch (Exception ex)
+            {
+                App.LogUpdate($"Something went wrong when fetching the schedule file: {ex.Message}", ex);
+                return new ScheduleData();
+            }
+
+            XDocument xmlDoc;
+            try
+            {
+                xmlDoc = XDocument.Parse(xmlContent);
+            }
+            catch (Exception ex)
+            {
+                App.LogUpdate($"Something went wrong when reading the schedule file: {ex.Message}", ex);
+                return new ScheduleData();
+            }
+
+            // Keeps only folders with at least one file that has a non-blank path, and within them
+            // only such files.
+            var folders = xmlDoc.Descendants("folder")
+                .ToList()
+                .Where(folder => folder.Elements("file")
+                    .Any(file => !string.IsNullOrWhiteSpace((string)file.Attribute("path"))))
+                .Select(folder => new FolderInfo
+                {
+                    FolderName = (string)folder.Attribute("name"),
+                    Files = folder.Elements("file")
+                        .Where(file => !string.IsNullOrWhiteSpace((string)file.Attribute("path")))
+                        .Select(file => new FileInfoData
+                        {
+                            FileName = (string)file.Attribute("name"),
+                            StartTime = (string)file.Attribute("starttime"),
+                            EndTime = (string)file.Attribute("endtime")
+                        }).ToList()
+                })
+                .ToList();
+
+            return new ScheduleData { Folders = folders };
+        }
+
+        [UnconditionalSuppressMessage("Trimming", "IL2026:Members annotated with 'RequiresUnreferencedCodeAttribute' require dynamic access otherwise can break functionality when trimming application code", Justification = "<Pending>")]
+        public async Task<Dictionary<string, string>> FetchDopplerSecretsAsync()
+        {
+            var http = new HttpClient
+            {
+                DefaultRequestHeaders =
+                {
+                   
+                    Authorization = new AuthenticationHeaderValue("Bearer", "YOUR_DOPPLER_SERVICE_TOKEN")
+                }
+            };
+
+            var response = await http.GetAsync("https://api.doppler.com/v3/configs/config/secrets/download?format=json");
+            response.EnsureSuccessStatusCode();
+
+            var json = await response.Content.ReadAsStringAsync();
+            try
+            {
+                // A JSON null body becomes InvalidOperationException, which is logged and
+                // rethrown; malformed JSON raises JsonException, which passes through unlogged.
+                return JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? throw new InvalidOperationException();
+            }
+            catch (InvalidOperationException ex)
+            {
+                App.LogUpdate($"An error has occured while collecting information for download. [0x44504C52]", ex);
+                throw;
+            }
+
+        }
+    }
+}

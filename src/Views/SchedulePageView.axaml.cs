@@ -1,0 +1,36 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using SatellaviewPlusX5.ViewModels;
+using System;
+using System.Threading.Tasks;
+
+namespace SatellaviewPlusX5.Views;
+
+public partial class SchedulePageView : UserControl
+{
+    public SchedulePageView()
+    {
+        InitializeComponent();
+        DataContext = new SchedulePageViewModel();
+        // Not awaited: the constructor returns before the schedule is loaded.
+        LoadDataAsync();
+    }
+
+    private async Task LoadDataAsync()
+    {
+        if (DataContext is SchedulePageViewModel vm)
+        {
+            await vm.LoadScheduleAsync(EstTime);
+        }
+    }
+    
+    /// <summary>
+    /// Read on each access, so the load uses Eastern time at the moment it runs.
+    /// </summary>
+    private DateTime EstTime => App.TimeService.CurrentEasternTime.Value;
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}
