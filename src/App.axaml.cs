@@ -11,7 +11,6 @@ using System.Linq;
 using SatellaviewPlusX5.Services;
 using Avalonia.Threading;
 using System.Threading.Tasks;
-using Avalonia.Data.Core.Plugins;
 using System.Collections.Generic;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
@@ -60,9 +59,6 @@ public partial class App : Application
             // clock updates what the window shows.
             var vm = new MainViewModel();
             var config = new ConfigService().LoadConfig(); // ✅ Step 2: Load config for startup settings
-            // Removes Avalonia's DataAnnotations validator so that validation is not also run by
-            // the binding layer.
-            DisableAvaloniaDataAnnotationValidation();
 
             desktop.MainWindow = new MainWindow { DataContext = vm };
 
@@ -176,23 +172,6 @@ public partial class App : Application
         }
 
         base.OnFrameworkInitializationCompleted();
-    }
-
-    /// <summary>
-    /// Disable Avalonia's data validation
-    /// </summary>
-    private void DisableAvaloniaDataAnnotationValidation()
-    {
-        // Get an array of plugins to remove
-        var dataValidationPluginsToRemove = BindingPlugins.DataValidators
-            .OfType<DataAnnotationsValidationPlugin>()
-            .ToArray();
-
-        // remove each entry found
-        foreach (var plugin in dataValidationPluginsToRemove)
-        {
-            BindingPlugins.DataValidators.Remove(plugin);
-        }
     }
 
     /// <summary>
@@ -323,7 +302,7 @@ public partial class App : Application
         Dispatcher.UIThread.Post(() =>
         {
             var messageBox = MsBox.Avalonia.MessageBoxManager
-                .GetMessageBoxStandard(title, message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen);
+                .GetMessageBoxStandard(title, message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen);
 
             // Not awaited; the box is shown and this method returns immediately.
             messageBox.ShowWindowAsync();
@@ -342,7 +321,7 @@ public partial class App : Application
         return await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
         {
             var messageBox = MessageBoxManager
-                .GetMessageBoxStandard(title, message, ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen);
+                .GetMessageBoxStandard(title, message, ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen);
 
             // Awaited on the UI thread, so the caller receives the button the user pressed (Yes or
             // No).

@@ -13,6 +13,11 @@ namespace SatellaviewPlusX5.Services
 {
     public class BroadcastScheduleParserService
     {
+        /// <summary>
+        /// Host of the schedule files and the SatData downloads.
+        /// </summary>
+        public const string BroadcastServer = "https://broadcast-data.example";
+
         private HttpClient? _client;
 
         /// <summary>
@@ -28,16 +33,7 @@ namespace SatellaviewPlusX5.Services
                 UseDefaultCredentials = true
             });
 
-            var dopplerSecrets = await FetchDopplerSecretsAsync();
-            // Throws KeyNotFoundException if either secret is absent.
-            string username = dopplerSecrets["SATELLAVIEW_USERNAME"];
-            string password = dopplerSecrets["SATELLAVIEW_PASSWORD"];
-
-            // Basic authentication: ASCII bytes of "username:password", Base64 encoded.
-            string basicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{username}:{password}"));
-
-            
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", basicAuth);
+            _client.DefaultRequestHeaders.Authorization = await GetBroadcastAuthorizationAsync();
 
             string xmlContent;
             try
@@ -82,6 +78,36 @@ namespace SatellaviewPlusX5.Services
                 .ToList();
 
             return new ScheduleData { Folders = folders };
+        }
+
+        /// <summary>
+        /// Today's schedule for a date: "MM-dd" is tried first, then "M-d" when the first returns
+        /// no folders; e.g. March 5 gives "03-05", then "3-5".
+        /// </summary>
+        public async Task<ScheduleData> GetScheduleForDateAsync(DateTime date)
+        {
+            string url = BroadcastServer + "/client/schedule/broadcast/" + date.ToString("MM-dd") + ".xml";
+            string urlWithoutLeadingZeros = BroadcastServer + "/client/schedule/broadcast/" + date.ToString("M-d") + ".xml";
+
+            var scheduleData = await GetScheduleDataAsync(url);
+            if (scheduleData.Folders.Count == 0)
+                scheduleData = await GetScheduleDataAsync(urlWithoutLeadingZeros);
+            return scheduleData;
+        }
+
+        /// <summary>
+        /// Basic authentication for the broadcast server, built from the secrets: ASCII bytes of
+        /// "username:password", Base64 encoded. Throws KeyNotFoundException if either secret is
+        /// absent.
+        /// </summary>
+        public async Task<AuthenticationHeaderValue> GetBroadcastAuthorizationAsync()
+        {
+            var dopplerSecrets = await FetchDopplerSecretsAsync();
+            string username = dopplerSecrets["SATELLAVIEW_USERNAME"];
+            string password = dopplerSecrets["SATELLAVIEW_PASSWORD"];
+
+            string basicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{username}:{password}"));
+            return new AuthenticationHeaderValue("Basic", basicAuth);
         }
 
         [UnconditionalSuppressMessage("Trimming", "IL2026:Members annotated with 'RequiresUnreferencedCodeAttribute' require dynamic access otherwise can break functionality when trimming application code", Justification = "<Pending>")]

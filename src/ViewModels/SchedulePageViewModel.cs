@@ -76,17 +76,7 @@ namespace SatellaviewPlusX5.ViewModels
 
         public async Task LoadScheduleAsync(DateTime date)
         {
-            var parserService = new BroadcastScheduleParserService();
-            string mmdd = date.ToString("MM-dd");
-            // Both spellings are tried, e.g. March 5 gives "03-05" first, then "3-5" when the
-            // first returns no folders.
-            string mmdWithoutLeadingZeros = date.ToString("M-d");
-            string url = "https://broadcast-data.example/client/schedule/broadcast/" + mmdd + ".xml";
-            string urlWithoutLeadingZeros = "https://broadcast-data.example/client/schedule/broadcast/" + mmdWithoutLeadingZeros + ".xml";
-
-            var scheduleData = await parserService.GetScheduleDataAsync(url);
-            if (scheduleData.Folders.Count == 0)
-                scheduleData = await parserService.GetScheduleDataAsync(urlWithoutLeadingZeros);
+            var scheduleData = await new BroadcastScheduleParserService().GetScheduleForDateAsync(date);
 
             // Folders is cleared only after the fetch finishes, so the old schedule stays visible
             // while loading.
