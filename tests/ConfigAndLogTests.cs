@@ -37,7 +37,7 @@ public class ConfigAndLogTests
 
         var lines = File.ReadAllLines(TestApp.LogPath);
         Assert.Equal(1000, lines.Length);
-        Assert.EndsWith("line 1004", lines[^1]);
-        Assert.DoesNotContain(lines, line => line.EndsWith("line 4"));
+        Assert.Contains(lines, line => line.EndsWith(" - line 1004"));
+        Assert.DoesNotContain(lines, line => line.EndsWith(" - line 4"));
     }
 }

@@ -11,7 +11,7 @@ namespace SatellaviewPlusX5.Tests;
 
 /// <summary>
 /// Starts the real App headless, with the log, config.json and downloads kept in a folder of
-/// the test run's own.
+/// the test run's own, and every outside server pointed at the stand-in.
 /// </summary>
 public static class TestApp
 {
@@ -23,6 +23,7 @@ public static class TestApp
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", WorkFolder);
         Directory.SetCurrentDirectory(WorkFolder);
+        StandIn.Start();
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

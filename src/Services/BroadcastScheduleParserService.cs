@@ -14,9 +14,10 @@ namespace SatellaviewPlusX5.Services
     public class BroadcastScheduleParserService
     {
         /// <summary>
-        /// Host of the schedule files and the SatData downloads.
+        /// Host of the schedule files and the SatData downloads; SATELLAVIEW_BROADCAST_SERVER
+        /// replaces it when set.
         /// </summary>
-        public const string BroadcastServer = "https://broadcast-data.example";
+        public static string BroadcastServer => Environment.GetEnvironmentVariable("SATELLAVIEW_BROADCAST_SERVER") ?? "https://broadcast-data.example";
 
         private HttpClient? _client;
 
@@ -122,7 +123,7 @@ namespace SatellaviewPlusX5.Services
                 }
             };
 
-            var response = await http.GetAsync("https://api.doppler.com/v3/configs/config/secrets/download?format=json");
+            var response = await http.GetAsync((Environment.GetEnvironmentVariable("SATELLAVIEW_SECRETS_API") ?? "https://api.doppler.com") + "/v3/configs/config/secrets/download?format=json");
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync();

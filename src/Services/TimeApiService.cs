@@ -61,7 +61,7 @@ namespace SatellaviewPlusX5.Services
         {
             try
             {
-                string url = "https://timeapi.io/api/Time/current/zone?timeZone=America/New_York";
+                string url = (Environment.GetEnvironmentVariable("SATELLAVIEW_TIME_API") ?? "https://timeapi.io") + "/api/Time/current/zone?timeZone=America/New_York";
                 using var doc = JsonDocument.Parse(await _http.GetStringAsync(url));
                 if (!doc.RootElement.TryGetProperty("dateTime", out var dt))
                     return null;

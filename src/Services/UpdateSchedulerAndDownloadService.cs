@@ -51,6 +51,8 @@ namespace SatellaviewPlusX5.Services
         internal async Task CheckScheduleAsync()
         {
             var now = App.TimeService?.CurrentEasternTime;
+            // Until the clock has its first value, look again every second rather than every minute.
+            _timer.Interval = now.HasValue ? TimeSpan.FromMinutes(1) : TimeSpan.FromSeconds(1);
             FileInfoData? slot = null;
             if (now.HasValue)
             {

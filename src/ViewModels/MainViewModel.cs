@@ -68,7 +68,7 @@ namespace SatellaviewPlusX5.ViewModels
         public MainViewModel()
         {
             _audioPlayerService = new AudioPlayerService();
-            _audioPlayerService.PlayStream("https://radio-stream.example/stream");
+            _audioPlayerService.PlayStream(Environment.GetEnvironmentVariable("SATELLAVIEW_RADIO_STREAM") ?? "https://radio-stream.example/stream");
             // Starts muted; setting IsMuted before the service field matters here only because the
             // partial change hook also pushes the value, and this line repeats it explicitly.
             IsMuted = true; // default muted

@@ -1,0 +1,25 @@
+using Xunit;
+using Avalonia.Headless.XUnit;
+using SatellaviewPlusX5.Services;
+
+namespace SatellaviewPlusX5.Tests;
+
+public class SoundLinkTests
+{
+    [AvaloniaFact]
+    public async Task PlaysTheStreamAndFollowsMute()
+    {
+        int before = StandIn.RequestCount("GET /stream");
+        var player = new AudioPlayerService();
+        player.PlayStream(Environment.GetEnvironmentVariable("SATELLAVIEW_RADIO_STREAM")!);
+        for (int attempt = 0; StandIn.RequestCount("GET /stream") == before && attempt < 200; attempt++)
+            await Task.Delay(50);
+        Assert.True(StandIn.RequestCount("GET /stream") > before);
+
+        player.IsMuted = true;
+        Assert.True(player.IsMuted);
+        player.IsMuted = false;
+        Assert.False(player.IsMuted);
+        player.Dispose();
+    }
+}
