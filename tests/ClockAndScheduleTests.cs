@@ -52,8 +52,7 @@ public class ClockAndScheduleTests
 
     private static async Task FoldersShownAsync(SchedulePageViewModel vm, string folderName)
     {
-        for (int attempt = 0; vm.Folders.FirstOrDefault()?.FolderName != folderName && attempt < 200; attempt++)
-            await Task.Delay(50);
+        await StandIn.WaitUntilAsync(() => vm.Folders.FirstOrDefault()?.FolderName == folderName);
         Assert.Equal(folderName, vm.Folders.FirstOrDefault()?.FolderName);
     }
 }

@@ -12,8 +12,7 @@ public class SoundLinkTests
         int before = StandIn.RequestCount("GET /stream");
         var player = new AudioPlayerService();
         player.PlayStream(Environment.GetEnvironmentVariable("SATELLAVIEW_RADIO_STREAM")!);
-        for (int attempt = 0; StandIn.RequestCount("GET /stream") == before && attempt < 200; attempt++)
-            await Task.Delay(50);
+        await StandIn.WaitUntilAsync(() => StandIn.RequestCount("GET /stream") > before);
         Assert.True(StandIn.RequestCount("GET /stream") > before);
 
         player.IsMuted = true;

@@ -84,8 +84,16 @@ public static class StandIn
     /// </summary>
     public static async Task<DateTime> EasternNowAsync()
     {
-        for (int attempt = 0; App.TimeService.CurrentEasternTime == null && attempt < 200; attempt++)
-            await Task.Delay(50);
+        await WaitUntilAsync(() => App.TimeService.CurrentEasternTime != null);
         return App.TimeService.CurrentEasternTime!.Value;
+    }
+
+    /// <summary>
+    /// Lets the UI thread run until the condition holds, for ten seconds at most.
+    /// </summary>
+    public static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (int attempt = 0; !condition() && attempt < 200; attempt++)
+            await Task.Delay(50);
     }
 }

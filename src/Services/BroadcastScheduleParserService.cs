@@ -87,12 +87,11 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public async Task<ScheduleData> GetScheduleForDateAsync(DateTime date)
         {
-            string url = BroadcastServer + "/client/schedule/broadcast/" + date.ToString("MM-dd") + ".xml";
-            string urlWithoutLeadingZeros = BroadcastServer + "/client/schedule/broadcast/" + date.ToString("M-d") + ".xml";
+            string ScheduleUrl(string format) => BroadcastServer + "/client/schedule/broadcast/" + date.ToString(format) + ".xml";
 
-            var scheduleData = await GetScheduleDataAsync(url);
+            var scheduleData = await GetScheduleDataAsync(ScheduleUrl("MM-dd"));
             if (scheduleData.Folders.Count == 0)
-                scheduleData = await GetScheduleDataAsync(urlWithoutLeadingZeros);
+                scheduleData = await GetScheduleDataAsync(ScheduleUrl("M-d"));
             return scheduleData;
         }
 
