@@ -127,10 +127,19 @@ public partial class App : Application
             };
 
             // Applied after MainWindow is assigned and before the window is shown, so it opens
-            // minimized.
+            // minimized on Windows. X11 ignores a state set before the first show, so it is set
+            // again when the window first opens (Opened is raised on every Show, hence the
+            // handler removes itself), and the window's handler then hides it.
             if (config.StartMinimized)
             {
                 desktop.MainWindow.WindowState = WindowState.Minimized;
+                EventHandler? minimizeOnce = null;
+                minimizeOnce = (_, _) =>
+                {
+                    desktop.MainWindow.Opened -= minimizeOnce;
+                    desktop.MainWindow.WindowState = WindowState.Minimized;
+                };
+                desktop.MainWindow.Opened += minimizeOnce;
             }
 
         }

@@ -30,6 +30,24 @@ public class ConfigAndLogTests
     }
 
     [AvaloniaFact]
+    public async Task FolderWrittenAfterSavesReachesThePopup()
+    {
+        var vm = new MainViewModel();
+        for (int i = 0; i < 20; i++)
+            vm.UpdateExitOnCloseCommand.Execute(i % 2 == 0);
+        await Task.Delay(500);
+
+        var configService = new ConfigService();
+        var config = configService.LoadConfig();
+        config.DownloadLocation = Path.Combine(TestApp.WorkFolder, "picked-emulator");
+        configService.SaveConfig(config);
+
+        await StandIn.WaitUntilAsync(() => vm.SelectedEmulatorFolder == config.DownloadLocation);
+        Assert.Equal(config.DownloadLocation, vm.SelectedEmulatorFolder);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void LogKeepsItsNewest1000Lines()
     {
         for (int i = 0; i < 1005; i++)

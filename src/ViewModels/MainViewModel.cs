@@ -104,11 +104,19 @@ namespace SatellaviewPlusX5.ViewModels
                 EnableRaisingEvents = true
             };
             // FileSystemWatcher raises Changed on a thread-pool thread, and one save can raise it
-            // more than once.
+            // more than once. SaveConfig empties the file before writing, so a read can catch it
+            // empty or half written; that read is skipped (the same write raises Changed again once
+            // the file is whole), since an exception thrown here would stop the watcher for good.
             _configWatcher.Changed += (_, _) =>
             {
-                var updatedConfig = _configService.LoadConfig();
-                SelectedEmulatorFolder = updatedConfig.DownloadLocation;
+                try
+                {
+                    var updatedConfig = _configService.LoadConfig();
+                    SelectedEmulatorFolder = updatedConfig.DownloadLocation;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                }
             };
 
             // Assigning through the property triggers OnSelectedListItemChanged, which replaces
