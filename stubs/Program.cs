@@ -3,7 +3,6 @@
 // folder given with --data on the loopback address given with --urls.
 using System.IO.Compression;
 using System.Text;
-using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -60,14 +59,24 @@ app.MapGet("/client/satdata/{emulator}.zip", (string emulator, HttpRequest reque
     return Results.Bytes(zip.ToArray(), "application/zip");
 });
 
-// Radio stream: the audio file in <data>/stream.
-app.MapGet("/stream", () =>
+// Radio stream: like a station's, it does not end. The WAV file in <data>/stream is sent once with
+// its RIFF and data lengths set open-ended, then its samples over and over until the client hangs up.
+app.MapGet("/stream", async (HttpContext context) =>
 {
-    var file = Directory.EnumerateFiles(Path.Combine(data, "stream")).FirstOrDefault();
+    var file = Directory.EnumerateFiles(Path.Combine(data, "stream"), "*.wav").FirstOrDefault();
     if (file == null)
-        return Results.NotFound();
-    new FileExtensionContentTypeProvider().TryGetContentType(file, out var contentType);
-    return Results.File(file, contentType ?? "application/octet-stream", enableRangeProcessing: true);
+    {
+        context.Response.StatusCode = StatusCodes.Status404NotFound;
+        return;
+    }
+    var wav = File.ReadAllBytes(file);
+    var samplesAt = wav.AsSpan().IndexOf("data"u8) + 8;
+    BitConverter.TryWriteBytes(wav.AsSpan(4), uint.MaxValue);
+    BitConverter.TryWriteBytes(wav.AsSpan(samplesAt - 4), uint.MaxValue);
+    context.Response.ContentType = "audio/wav";
+    await context.Response.Body.WriteAsync(wav, context.RequestAborted);
+    while (!context.RequestAborted.IsCancellationRequested)
+        await context.Response.Body.WriteAsync(wav.AsMemory(samplesAt), context.RequestAborted);
 });
 
 app.Run();
