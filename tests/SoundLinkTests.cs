@@ -11,14 +11,14 @@ public class SoundLinkTests
     {
         int before = StandIn.RequestCount("GET /stream");
         var player = new AudioPlayerService();
-        player.PlayStream(Environment.GetEnvironmentVariable("SATELLAVIEW_RADIO_STREAM")!);
-        await StandIn.WaitUntilAsync(() => StandIn.RequestCount("GET /stream") > before);
-        Assert.True(StandIn.RequestCount("GET /stream") > before);
-
         player.IsMuted = true;
         Assert.True(player.IsMuted);
         player.IsMuted = false;
         Assert.False(player.IsMuted);
+
+        player.PlayStream(Environment.GetEnvironmentVariable("SATELLAVIEW_RADIO_STREAM")!);
+        await StandIn.WaitUntilAsync(() => StandIn.RequestCount("GET /stream") > before);
+        Assert.True(StandIn.RequestCount("GET /stream") > before);
         player.Dispose();
     }
 }
