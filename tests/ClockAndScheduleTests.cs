@@ -48,6 +48,14 @@ public class ClockAndScheduleTests
 
         await vm.LoadScheduleAsync(new DateTime(2026, 3, 6));
         Assert.Empty(vm.Folders);
+
+        // A later choice wins over an earlier one whose load, two fetches for "03/05", ends last.
+        int fallbacks = StandIn.RequestCount("GET /client/schedule/broadcast/3-5.xml");
+        vm.SelectedDate = "03/05";
+        vm.SelectedDate = vm.RecentDates[0];
+        await StandIn.WaitUntilAsync(() => StandIn.RequestCount("GET /client/schedule/broadcast/3-5.xml") > fallbacks);
+        await Task.Delay(500);
+        Assert.Equal("Today", Assert.Single(vm.Folders).FolderName);
     }
 
     private static async Task FoldersShownAsync(SchedulePageViewModel vm, string folderName)

@@ -20,5 +20,10 @@ public class SoundLinkTests
         await StandIn.WaitUntilAsync(() => StandIn.RequestCount("GET /stream") > before);
         Assert.True(StandIn.RequestCount("GET /stream") > before);
         player.Dispose();
+
+        // Dispose stops and releases the player on the VLC thread.
+        var mediaPlayer = (LibVLCSharp.Shared.MediaPlayer)typeof(AudioPlayerService).GetField("_mediaPlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(player)!;
+        await StandIn.WaitUntilAsync(() => mediaPlayer.NativeReference == IntPtr.Zero);
+        Assert.Equal(IntPtr.Zero, mediaPlayer.NativeReference);
     }
 }

@@ -255,8 +255,9 @@ namespace SatellaviewPlusX5.Services
 
             _disposed = true;
 
-            // Cleanup runs on the VLC thread, after any actions already queued.
-            EnqueueVlcAction(() =>
+            // Cleanup runs on the VLC thread, after any actions already queued; it is queued
+            // directly, since EnqueueVlcAction drops actions once disposed.
+            _vlcActions.Enqueue(() =>
             {
                 try
                 {

@@ -11,11 +11,13 @@ namespace SatellaviewPlusX5.ViewModels
     public class SchedulePageViewModel : ViewModelBase
     {
         private string _selectedDate;
+        // Counts the loads started, so only the newest one fills Folders.
+        private int _loadCount;
         public ObservableCollection<string> RecentDates { get; } = new ObservableCollection<string>();
 
         /// <summary>
-        /// Choosing a date starts loading the schedule without awaiting it; a fast second choice
-        /// can let an earlier load finish last and overwrite Folders.
+        /// Choosing a date starts loading the schedule without awaiting it; after a fast second
+        /// choice, an earlier load that finishes last is dropped rather than overwriting Folders.
         /// </summary>
         public string SelectedDate
         {
@@ -76,7 +78,10 @@ namespace SatellaviewPlusX5.ViewModels
 
         public async Task LoadScheduleAsync(DateTime date)
         {
+            int load = ++_loadCount;
             var scheduleData = await new BroadcastScheduleParserService().GetScheduleForDateAsync(date);
+            if (load != _loadCount)
+                return;
 
             // Folders is cleared only after the fetch finishes, so the old schedule stays visible
             // while loading.
