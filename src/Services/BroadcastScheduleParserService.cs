@@ -27,7 +27,8 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public async Task<ScheduleData> GetScheduleDataAsync(string url)
         {
-            // A new client is made on every call and replaces the previous one.
+            // A new client is made on every call and replaces the previous one, which is disposed.
+            _client?.Dispose();
             _client = new(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
@@ -113,7 +114,7 @@ namespace SatellaviewPlusX5.Services
         [UnconditionalSuppressMessage("Trimming", "IL2026:Members annotated with 'RequiresUnreferencedCodeAttribute' require dynamic access otherwise can break functionality when trimming application code", Justification = "<Pending>")]
         public async Task<Dictionary<string, string>> FetchDopplerSecretsAsync()
         {
-            var http = new HttpClient
+            using var http = new HttpClient
             {
                 DefaultRequestHeaders =
                 {
@@ -122,7 +123,7 @@ namespace SatellaviewPlusX5.Services
                 }
             };
 
-            var response = await http.GetAsync((Environment.GetEnvironmentVariable("SATELLAVIEW_SECRETS_API") ?? "https://api.doppler.com") + "/v3/configs/config/secrets/download?format=json");
+            using var response = await http.GetAsync((Environment.GetEnvironmentVariable("SATELLAVIEW_SECRETS_API") ?? "https://api.doppler.com") + "/v3/configs/config/secrets/download?format=json");
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync();

@@ -256,8 +256,9 @@ namespace SatellaviewPlusX5.ViewModels
         public void Dispose()
         {
             _audioPlayerService.Dispose();
-            // ProgressChanged and the watcher are not detached or disposed here.
             _service.OnDownloadingStateChanged -= HandleDownloadingStateChanged;
+            _service.ProgressChanged -= OnProgressChanged;
+            _configWatcher.Dispose();
         }
     }
 

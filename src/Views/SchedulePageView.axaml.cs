@@ -18,16 +18,17 @@ public partial class SchedulePageView : UserControl
 
     private async Task LoadDataAsync()
     {
-        if (DataContext is SchedulePageViewModel vm)
+        if (DataContext is SchedulePageViewModel vm && EstTime is DateTime estTime)
         {
-            await vm.LoadScheduleAsync(EstTime);
+            await vm.LoadScheduleAsync(estTime);
         }
     }
     
     /// <summary>
-    /// Read on each access, so the load uses Eastern time at the moment it runs.
+    /// Read on each access, so the load uses Eastern time at the moment it runs; null, and no
+    /// load, while the clock has no value yet.
     /// </summary>
-    private DateTime EstTime => App.TimeService.CurrentEasternTime.Value;
+    private DateTime? EstTime => App.TimeService.CurrentEasternTime;
 
     private void InitializeComponent()
     {
