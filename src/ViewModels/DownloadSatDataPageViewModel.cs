@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -5,7 +6,7 @@ using SatellaviewPlusX5.Services;
 
 namespace SatellaviewPlusX5.ViewModels
 {
-    public partial class DownloadSatDataPageViewModel : ViewModelBase
+    public partial class DownloadSatDataPageViewModel : ViewModelBase, IDisposable
     {
         [ObservableProperty]
         private string _broadcastingMessage;
@@ -30,16 +31,27 @@ namespace SatellaviewPlusX5.ViewModels
         {
             LoadAndDownloadSatDataCommand = new AsyncRelayCommand(LoadAndDownloadSatDataAsync);
             var service = SatellaviewPlusX5.Services.UpdateSchedulerAndDownloadService.Instance;
-            // These handlers stay subscribed to the singleton for the process lifetime, so each
-            // page instance created by navigation adds another pair that is never removed.
-            service.OnDownloadingStateChanged += (_, __) => OnPropertyChanged(nameof(CanForceDownload));
-            service.OnBroadcastingStateChanged += (_, __) =>
-            {
-                OnPropertyChanged(nameof(CanForceDownload));
-                UpdateBroadcastingMessage();
-            };
+            // These handlers stay subscribed to the singleton until Dispose, which MainViewModel
+            // calls when navigation replaces this page.
+            service.OnDownloadingStateChanged += HandleDownloadingStateChanged;
+            service.OnBroadcastingStateChanged += HandleBroadcastingStateChanged;
             // Set once up front because the broadcasting event only fires on a later state change.
             UpdateBroadcastingMessage();
+        }
+
+        private void HandleDownloadingStateChanged(object? sender, bool e) => OnPropertyChanged(nameof(CanForceDownload));
+
+        private void HandleBroadcastingStateChanged(object? sender, bool e)
+        {
+            OnPropertyChanged(nameof(CanForceDownload));
+            UpdateBroadcastingMessage();
+        }
+
+        public void Dispose()
+        {
+            var service = SatellaviewPlusX5.Services.UpdateSchedulerAndDownloadService.Instance;
+            service.OnDownloadingStateChanged -= HandleDownloadingStateChanged;
+            service.OnBroadcastingStateChanged -= HandleBroadcastingStateChanged;
         }
 
         private void UpdateBroadcastingMessage()

@@ -138,6 +138,8 @@ namespace SatellaviewPlusX5.ViewModels
             var instance = Activator.CreateInstance(value.ModelType);
             if (instance is null)
                 return;
+            // The replaced page releases its subscriptions to the download service.
+            (CurrentPage as IDisposable)?.Dispose();
             CurrentPage = (ViewModelBase)instance;
         }
 
