@@ -27,7 +27,8 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public async Task<ScheduleData> GetScheduleDataAsync(string url)
         {
-            // A new client is made on every call and replaces the previous one, which is disposed.
+            // A new client is made on every call and disposed once its fetch ends; one left by a
+            // failed secrets fetch is disposed when the next call replaces it.
             _client?.Dispose();
             _client = new(new HttpClientHandler
             {
@@ -46,6 +47,10 @@ namespace SatellaviewPlusX5.Services
             {
                 App.LogUpdate($"Something went wrong when fetching the schedule file: {ex.Message}", ex);
                 return new ScheduleData();
+            }
+            finally
+            {
+                _client.Dispose();
             }
 
             XDocument xmlDoc;
