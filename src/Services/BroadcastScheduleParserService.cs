@@ -27,9 +27,7 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public async Task<ScheduleData> GetScheduleDataAsync(string url)
         {
-            // A new client is made on every call and disposed once its fetch ends; one left by a
-            // failed secrets fetch is disposed when the next call replaces it.
-            _client?.Dispose();
+            // A new client is made on every call and disposed once its fetch ends.
             _client = new(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
