@@ -58,7 +58,7 @@ public partial class App : Application
             // The same instance is both the window's DataContext and the timer's target, so the
             // clock updates what the window shows.
             var vm = new MainViewModel();
-            var config = new ConfigService().LoadConfig(); // ✅ Step 2: Load config for startup settings
+            var config = new ConfigService().LoadConfig(); // ✅ Load config for startup settings
 
             desktop.MainWindow = new MainWindow { DataContext = vm };
 
@@ -74,8 +74,6 @@ public partial class App : Application
                 vm.UpdateTime(time);
             };
             timer.Start();
-
-            var dsvm = new DownloadSatDataPageViewModel();
 
             // The stream is disposed when this method returns; the WindowIcon is built from it
             // before then.
@@ -149,11 +147,9 @@ public partial class App : Application
             {
                 DataContext = new MainViewModel()
             };
-
-            var dsvm = new DownloadSatDataPageViewModel();
         }
 
-        // ✅ CONFIRMED: Global exception handlers
+        // ✅ Global exception handlers
         AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
         {
             // ExceptionObject may not be an Exception; the cast then gives null and only the
