@@ -92,15 +92,15 @@ namespace SatellaviewPlusX5.ViewModels
             _exitOnCloseBool = config.ExitOnClose;
 
             UpdateEmulatorCommand = new RelayCommand<string>(UpdateEmulator);
-            UpdateExitOnCloseCommand = new RelayCommand<bool>(UpdateEOC);
+            UpdateExitOnCloseCommand = new RelayCommand<bool>(UpdateExitOnClose);
             UpdateStartMinimizedCommand = new RelayCommand<bool>(UpdateStartMinimized);
 
             // Watches config.json in the working directory so a folder picked and saved elsewhere
             // is reflected in SelectedEmulatorFolder. Only DownloadLocation is refreshed; emulator
             // and startup flags are not reloaded here.
-            _configWatcher = new System.IO.FileSystemWatcher(Path.GetDirectoryName("./config.json"))
+            _configWatcher = new System.IO.FileSystemWatcher(Path.GetDirectoryName(ConfigService.ConfigFilePath))
             {
-                Filter = Path.GetFileName("./config.json"),
+                Filter = Path.GetFileName(ConfigService.ConfigFilePath),
                 EnableRaisingEvents = true
             };
             // FileSystemWatcher raises Changed on a thread-pool thread, and one save can raise it
@@ -204,7 +204,7 @@ namespace SatellaviewPlusX5.ViewModels
             App.LogUpdate($"Emulator updated to: {emulator}");
         }
 
-        private void UpdateEOC(bool exitOnClose)
+        private void UpdateExitOnClose(bool exitOnClose)
         {
             ExitOnCloseBool = exitOnClose;
             var config = _configService.LoadConfig();
