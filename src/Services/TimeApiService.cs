@@ -14,7 +14,7 @@ namespace SatellaviewPlusX5.Services
         private readonly TimeSpan _refreshInterval = TimeSpan.FromMinutes(1);
 
         private DateTime? _lastFetchedEasternTime;
-        private Stopwatch _uptime = new Stopwatch();
+        private Stopwatch _sinceLastFetch = new Stopwatch();
         private Timer? _minuteTimer;
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public DateTime? CurrentEasternTime =>
             _lastFetchedEasternTime.HasValue
-                ? _lastFetchedEasternTime.Value + _uptime.Elapsed
+                ? _lastFetchedEasternTime.Value + _sinceLastFetch.Elapsed
                 : null;
 
         public event Action<DateTime>? TimeUpdated;
@@ -41,7 +41,7 @@ namespace SatellaviewPlusX5.Services
                 _minuteTimer = new Timer(async _ =>
                 {
                     await RefreshAsync();
-                }, null, (int)_refreshInterval.TotalMilliseconds, (int)_refreshInterval.TotalMilliseconds);
+                }, null, _refreshInterval, _refreshInterval);
             });
         }
 
@@ -52,7 +52,7 @@ namespace SatellaviewPlusX5.Services
             if (time.HasValue)
             {
                 _lastFetchedEasternTime = time;
-                _uptime.Restart();
+                _sinceLastFetch.Restart();
                 TimeUpdated?.Invoke(time.Value);
             }
         }
