@@ -65,7 +65,6 @@ namespace SatellaviewPlusX5.Services
             // Keeps only folders with at least one file that has a non-blank path, and within them
             // only such files.
             var folders = xmlDoc.Descendants("folder")
-                .ToList()
                 .Where(folder => folder.Elements("file")
                     .Any(file => !string.IsNullOrWhiteSpace((string)file.Attribute("path"))))
                 .Select(folder => new FolderInfo
