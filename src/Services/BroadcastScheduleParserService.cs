@@ -19,36 +19,31 @@ namespace SatellaviewPlusX5.Services
         /// </summary>
         public static string BroadcastServer => Environment.GetEnvironmentVariable("SATELLAVIEW_BROADCAST_SERVER") ?? "https://broadcast-data.example";
 
-        private HttpClient? _client;
-
         /// <summary>
         /// Fetch and parse failures are logged and give an empty ScheduleData; a failure to fetch
         /// secrets is passed on to the caller.
         /// </summary>
         public async Task<ScheduleData> GetScheduleDataAsync(string url)
         {
-            // A new client is made on every call and disposed once its fetch ends.
-            _client = new(new HttpClientHandler
+            // A new client is made on every call and disposed when the call ends, also when the
+            // secrets fetch throws.
+            using HttpClient client = new(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
                 UseDefaultCredentials = true
             });
 
-            _client.DefaultRequestHeaders.Authorization = await GetBroadcastAuthorizationAsync();
+            client.DefaultRequestHeaders.Authorization = await GetBroadcastAuthorizationAsync();
 
             string xmlContent;
             try
             {
-                xmlContent = await _client.GetStringAsync(url);
+                xmlContent = await client.GetStringAsync(url);
             }
             catch (Exception ex)
             {
                 App.LogUpdate($"Something went wrong when fetching the schedule file: {ex.Message}", ex);
                 return new ScheduleData();
-            }
-            finally
-            {
-                _client.Dispose();
             }
 
             XDocument xmlDoc;
